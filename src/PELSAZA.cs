@@ -19,7 +19,6 @@ using UnityEngine;
 using UnityEngine.Rendering;
 using Object = UnityEngine.Object;
 using HarmonyLib;
-using Weapon = Gun;
 using UI = UnityEngine.UI;
 using Input = UnityEngine.Input;
 
