@@ -445,7 +445,7 @@ public static class Island {
         T item = UnityEngine.Object.Instantiate(prefab, position, Quaternion.identity, Server.Instance.DynamicObjectsHolder);
         InstanceFinder.ServerManager.Spawn(item.gameObject); item.ReconcileLocalHolderWithSyncedHolder(); return item;
     }
-    public static Creature SpawnCreature(string kind, Vector3 position) { var prefab = GameInfo.Get(kind) as Creature; if (prefab == null) return null; var c = Spawn(prefab, position); c.RigidbodySync.SetKinematic(true); return c; }
+    public static Creature SpawnCreature(string kind, Vector3 position) { var prefab = GameInfo.Get(kind) as Creature; if (prefab == null) return null; var c = Spawn(prefab, position); c.name = prefab.name; c.RigidbodySync.SetKinematic(true); return c; }
     internal static Item SpawnSaved(SavedItem saved, Vector3 position) {
         Item prefab = saved == null || !saved.Exists ? null : GameInfo.Get((byte)saved.ItemID); if (prefab == null) return null;
         Item item = UnityEngine.Object.Instantiate(prefab, position, Quaternion.identity, Server.Instance.DynamicObjectsHolder);

@@ -387,7 +387,7 @@ public sealed class LineRenderer : Renderer {
     Vector3[] points = new Vector3[0];
     public float startWidth, endWidth;
     public int positionCount { get => points.Length; set => Array.Resize(ref points, value); }
-    public void SetPosition(int index, Vector3 position) { points[index] = position; if (index == points.Length - 1 && enabled) Engine.Record("line " + name + " " + points[0] + " -> " + position); }
+    public void SetPosition(int index, Vector3 position) { bool moved = points[index] != position; points[index] = position; if (moved && index == points.Length - 1) Engine.Record("line " + name + " " + points[0] + " -> " + position); }
     public Vector3 GetPosition(int index) => points[index];
 }
 public sealed class CanvasRenderer : Component { }
