@@ -12,14 +12,14 @@ public abstract class World : IDisposable {
     protected readonly string Dir = Path.Combine(Path.GetTempPath(), "pelsaza-" + Guid.NewGuid().ToString("N"));
     protected Host Host;
     protected World() => Console.SetOut(Out);
-    protected Host Start(params string[] extra) => Host = new Host(new[] { "--dir", Dir, "--host", "0", "--money", "1000000" }.Concat(extra).ToArray());
+    protected Host Start(params string[] extra) => Host = new Host(extra.Concat(new[] { "--dir", Dir, "--host", "0", "--money", "1000000" }).ToArray());
     protected string Run(params string[] commands) { int at = Out.GetStringBuilder().Length; foreach (var c in commands) Host.Run(c); return Out.ToString().Substring(at); }
     protected string Screen => Run("screen");
     protected string Status => PELSAZA.Plugin.Instance.Status;
     protected static PELSAZA.Plugin Plugin => PELSAZA.Plugin.Instance;
     protected static Player Me => Player.LocalPlayer;
     protected PELSAZA.TurretData Turret(int serial = 1) => Plugin.Current.First(t => t.serial == serial);
-    protected static Item Kit(int serial = 1) => UnityEngine.Object.FindObjectsByType<Item>(FindObjectsInactive.Include).First(i => PELSAZA.Kit.Serial(i) == serial);
+    protected static Item Kit(int serial = 1) => UnityEngine.Object.FindObjectsByType<Item>(FindObjectsInactive.Include).First(i => i.IsSpawned && PELSAZA.Kit.Serial(i) == serial);
     protected void Buy() => Run("press F2", "click BUILD TURRET", "press F2");
     protected void BuyWithGun() => Run("press F2", "click BUILD TURRET", "click +", "click Pistol", "press F2");
     protected void Deploy(int slot = 0) => Run("slot " + slot, "look 0 0 4", "hold E 1.2");
