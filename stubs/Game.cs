@@ -73,17 +73,17 @@ public class Item : NetworkBehaviour {
     /// <summary>Makes the local state follow the synced holder: in the holder's hands, or loose in the world.</summary>
     public void ReconcileLocalHolderWithSyncedHolder() {
         if (syncedHolder == null) { holder = null; inInventory = false; gameObject.SetActive(true); SetWorldColliders(true); UpdateLayer(); return; }
-        if (!syncedHolder.Inventory.HasItemInInventory(this) && syncedHolder.Holding.HeldItem != this) syncedHolder.Holding.SetHeldItem(this);
+        if (holder != syncedHolder) PickUp(syncedHolder, false, false);
     }
     void SetWorldColliders(bool on) { foreach (var c in _worldColliders) if (c != null) c.enabled = on; if (_pickUpCollider != null) _pickUpCollider.enabled = on; }
     [MethodImpl(MethodImplOptions.NoInlining)] public string GetName() => name.Replace("(Clone)", "");
-    /// <summary>The local call sends the pickup to the server, which replays it and puts the item in a free slot (or the hands) and in hand.</summary>
+    /// <summary>The local call sends the pickup to the server; the replay puts the item in a free slot (or the hands) unless it is there already, and in hand.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)] public void PickUp(Player player, bool calledFromLocal, bool sendToServer) {
         if (sendToServer) { if (InstanceFinder.IsServerStarted) PickUp(player, false, false); else player.Forward(pickUp: this); return; }
         if (calledFromLocal) return;
         SetSyncedHolder(player, true);
         if (syncedHolder != player) return;
-        int slot = player.Inventory.FreeSlot();
+        int slot = player.Inventory.HasItemInInventory(this) ? -1 : player.Inventory.FreeSlot();
         if (slot >= 0) player.Inventory.AddItem((byte)slot, this);
         player.Holding.SetHeldItem(this);
     }
