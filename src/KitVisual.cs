@@ -235,10 +235,10 @@ public sealed class KitVisual : MonoBehaviour {
         return preview;
     }
     /// <summary>
-    /// Hash of every saved field that changes the look of the mounted weapon. Returns -1 for a
-    /// missing or non-existent item, which matches the -1 used for an empty socket.
+    /// Hash of every saved field that changes the look of the mounted weapon, never negative. Returns
+    /// -1 for a missing or non-existent item, which matches the -1 used for an empty socket.
     /// </summary>
-    static int WeaponSignature(SavedItem state) => state == null || !state.Exists ? -1 : unchecked((((((17 * 31 + state.ItemID) * 31 + state.SkinIndex) * 31 + state.Sight) * 31 + state.BarrelAttachment) * 31 + state.AmmoType) * 31 + (state.ExtendedMag ? 1 : 0)) * 31 + (state.LaserSight ? 1 : 0);
+    static int WeaponSignature(SavedItem state) => state == null || !state.Exists ? -1 : (unchecked((((((17 * 31 + state.ItemID) * 31 + state.SkinIndex) * 31 + state.Sight) * 31 + state.BarrelAttachment) * 31 + state.AmmoType) * 31 + (state.ExtendedMag ? 1 : 0)) * 31 + (state.LaserSight ? 1 : 0)) & int.MaxValue;
     void PlayAnimation(string name, float duration = 0f) {
         if (mountedAnimation == null || mountedAnimation[name] == null) return;
         // Speed stretches the clip to fill the duration. For example, a 2 s clip over 4 s plays at

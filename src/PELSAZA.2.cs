@@ -274,6 +274,8 @@ public sealed class SlotIcon : MonoBehaviour {
         if (previewRenderer != null) previewRenderer.enabled = false;
         if (currentSignature >= 0 && visual != null)
             gunPreview = visual.CreateInventoryGunPreview(filter.transform);
+        // The visual may mount the gun later in this frame; try again until the preview exists.
+        if (gunPreview == null && currentSignature >= 0) signature = int.MinValue;
         // The slot image is hidden when there is no gun preview, leaving only the background icon
         // visible.
         image.color = gunPreview == null ? Color.clear : Color.white;

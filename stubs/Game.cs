@@ -69,7 +69,8 @@ public class Item : NetworkBehaviour {
         gameObject.SetActive(true); SetWorldColliders(true); UpdateLayer();
     }
     public void SpawnFromInventory() { inInventory = false; gameObject.SetActive(true); }
-    public void PutInInventory() { inInventory = true; holder = null; gameObject.SetActive(false); }
+    /// <summary>Out of the hands into the inventory: hidden from the world, its colliders off.</summary>
+    public void PutInInventory() { inInventory = true; holder = null; SetWorldColliders(false); }
     /// <summary>Makes the local state follow the synced holder: in the holder's hands, or loose in the world.</summary>
     public void ReconcileLocalHolderWithSyncedHolder() {
         if (syncedHolder == null) { holder = null; inInventory = false; gameObject.SetActive(true); SetWorldColliders(true); UpdateLayer(); return; }

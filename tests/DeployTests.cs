@@ -88,7 +88,7 @@ public class GuardTests : World {
         Turret().owner = Me.SteamID; Turret().deployed = true; kit.PickUp(Me, false, false); Assert.Null(kit.SyncedHolder);
         Turret().deployed = false; Me.Inventory.AddItem(0, rock); Me.Inventory.AddItem(1, kit);
         kit.PickUp(Me, false, false);
-        Assert.Same(rock, Me.Holding.HeldItem); Assert.Same(kit, Me.Inventory._items[1]); Assert.False(kit.gameObject.activeSelf);
+        Assert.Same(rock, Me.Holding.HeldItem); Assert.Same(kit, Me.Inventory._items[1]); Assert.True(kit.IsInInventory);
     }
     [Fact] public void TappingEWhileHoldingAKitDoesNotPickUpOtherItems() {
         Start(); Buy(); Item rock = Island.Spawn(GameInfo.Get(3), new Vector3(0, 0, 1.5f));

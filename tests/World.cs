@@ -15,6 +15,7 @@ public abstract class World : IDisposable {
     protected Host Start(params string[] extra) => Host = new Host(extra.Concat(new[] { "--dir", Dir, "--host", "0", "--money", "1000000" }).ToArray());
     protected string Run(params string[] commands) { int at = Out.GetStringBuilder().Length; foreach (var c in commands) Host.Run(c); return Out.ToString().Substring(at); }
     protected string Screen => Run("screen");
+    protected void Until(Func<bool> done, float seconds = 10) { for (float s = 0; s < seconds && !done(); s += Host.Frame) Host.Step(Host.Frame); Assert.True(done()); }
     protected string Status => PELSAZA.Plugin.Instance.Status;
     protected static PELSAZA.Plugin Plugin => PELSAZA.Plugin.Instance;
     protected static Player Me => Player.LocalPlayer;
