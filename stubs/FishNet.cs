@@ -105,8 +105,6 @@ public sealed class ServerManager {
     public bool Started { get; private set; }
     /// <summary>Connections of clients that are connected, the host's own local client among them.</summary>
     public IReadOnlyList<NetworkConnection> Clients { get { lock (clients) return clients.ToArray(); } }
-    /// <summary>Raised on the main thread when a remote client connects.</summary>
-    public event Action<NetworkConnection> RemoteConnected;
     public ushort StartConnection(ushort port) {
         listener = new TcpListener(IPAddress.Loopback, port); listener.Start(); Started = true;
         new Thread(() => {
@@ -133,13 +131,13 @@ public sealed class ServerManager {
     internal void Deliver(NetworkConnection from, string type, byte[] payload) => inbox.Enqueue((from, type, payload));
     internal void Pump() {
         while (inbox.TryDequeue(out var m)) {
-            if (m.type == null) { lock (clients) clients.Add(m.from); RemoteConnected?.Invoke(m.from); }
+            if (m.type == null) { lock (clients) clients.Add(m.from); }
             else if (Started && decoders.TryGetValue(m.type, out var decode)) try { decode(m.from, m.payload); } catch (Exception e) { Console.Error.WriteLine("Broadcast " + m.type + " failed: " + e); }
         }
     }
     /// <summary>Marks every network behaviour of the object spawned on the server, owned by ownerConnection.</summary>
     public void Spawn(GameObject go, NetworkConnection ownerConnection = null) {
-        foreach (var b in go.GetComponentsInChildren<NetworkBehaviour>(true)) { b.spawned = b.serverInitialized = true; b.deinitializing = false; b.owner = ownerConnection; }
+        foreach (var b in go.GetComponentsInChildren<NetworkBehaviour>(true)) { b.spawned = b.serverInitialized = true; b.deinitializing = false; b.ownerConnection = ownerConnection; }
         foreach (var n in go.GetComponentsInChildren<NetworkObject>(true)) n.spawned = true;
     }
     /// <summary>Despawned objects are destroyed.</summary>
@@ -202,10 +200,10 @@ public sealed class NetworkObject : MonoBehaviour {
 }
 public abstract class NetworkBehaviour : MonoBehaviour {
     [NonSerialized] internal bool spawned, deinitializing, serverInitialized;
-    [NonSerialized] internal NetworkConnection owner;
+    [NonSerialized] internal NetworkConnection ownerConnection;
     public bool IsSpawned => spawned;
     public bool IsDeinitializing => deinitializing;
     public bool IsServerInitialized => serverInitialized;
-    public NetworkConnection Owner => owner;
+    public NetworkConnection Owner => ownerConnection;
 }
 }
