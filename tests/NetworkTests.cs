@@ -1,20 +1,21 @@
 using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Text;
 using System.Threading;
 using FishNet.Managing.Client;
 using PELSAZA;
 using UnityEngine;
 using Xunit;
 
-/// <summary>A second player whose client reaches the host over loopback TCP, as a joined process does.</summary>
+/// <summary>A second player: a joined example process, or a client reaching the host over loopback TCP as one does.</summary>
 public class NetworkTests : World {
     readonly ClientManager guest = new();
     readonly List<Reply> replies = new();
-    Snapshot state;
     int sequence;
     void Join() {
         Start();
         guest.RegisterBroadcast<ReplyMessage>((m, _) => replies.Add(Codec.FromJson<Reply>(m.json)));
-        guest.RegisterBroadcast<StateMessage>((m, _) => state = Codec.FromJson<Snapshot>(m.json));
         guest.StartConnection(Island.Port);
         guest.Broadcast(new PlayerJoin { steamId = 5, name = "Guest" });
         Pump(() => UnityEngine.Object.FindObjectsByType<Player>().Length == 2);
@@ -22,18 +23,19 @@ public class NetworkTests : World {
     void Pump(Func<bool> done) { for (int i = 0; i < 400 && !done(); i++) { Thread.Sleep(5); Host.Step(Host.Frame); guest.Pump(); } Assert.True(done()); }
     void Send(Command c) => guest.Broadcast(new RequestMessage { json = Codec.ToJson(c) });
     Reply Ask(string action, int serial = 0, int argument = 0) { int before = replies.Count; Send(new Command { action = action, serial = serial, argument = argument, sequence = ++sequence }); Pump(() => replies.Count > before); Host.Step(.15f); return replies[^1]; }
-    Player GuestPlayer => UnityEngine.Object.FindObjectsByType<Player>().First(p => p.SteamID == 5);
-    [Fact] public void AClientsRequestsAreRunByTheHostWhichRepliesAndSendsState() {
-        Join(); int money = MoneyManager.Money;
-        var reply = Ask("buykit");
-        Assert.Equal(("Turret kit purchased for $5,000 and added to your inventory.", 1), (reply.message, reply.serial));
-        Assert.Equal(money - 5000, MoneyManager.Money);
-        Assert.True(PELSAZA.Kit.Is(GuestPlayer.Inventory._items[0]));
-        Assert.Equal("Turret name saved.", Ask("rename", 1).message);
-        Pump(() => state != null && state.turrets.Count == 1 && state.turrets[0].owner == 5);
-        Assert.Equal("Island", state.world);
-        Assert.Equal("Turret kit purchased for $10,000 and added to your inventory.", Ask("buykit").message);
-        Assert.Equal(2, Plugin.Current.Count);
+    [Fact] public void AJoinedClientsConsoleIsServedByTheHost() {
+        Start(); int money = MoneyManager.Money; var output = new StringBuilder();
+        var client = Process.Start(new ProcessStartInfo("dotnet", $"\"{typeof(Host).Assembly.Location}\" --join {Island.Port} --name Guest --dir \"{Path.Combine(Dir, "guest")}\"") { RedirectStandardInput = true, RedirectStandardOutput = true });
+        client.OutputDataReceived += (_, e) => { lock (output) output.AppendLine(e.Data); }; client.BeginOutputReadLine();
+        foreach (var line in new[] { "press F2", "click BUILD TURRET", "screen", "wait 2", "screen", "quit" }) client.StandardInput.WriteLine(line);
+        for (var clock = Stopwatch.StartNew(); !client.HasExited && clock.Elapsed.TotalSeconds < 60;) { Thread.Sleep(5); Host.Step(Host.Frame); }
+        client.WaitForExit();
+        string shown = output.ToString();
+        Assert.Contains("[Label] > Waiting for the host...", shown);
+        Assert.Contains("[Label] > Turret kit purchased for $5,000 and added to your inventory.", shown);
+        Assert.Contains("[Button] Turret #1 / PORTABLE", shown);
+        Assert.Equal(("Guest", money - 5000), (Turret().ownerName, MoneyManager.Money));
+        Assert.True(PELSAZA.Kit.Is(UnityEngine.Object.FindObjectsByType<Player>().Single(p => p.SteamName == "Guest").Inventory._items[0]));
     }
     [Fact] public void StaleOversizeOrFloodingRequestsAreDropped() {
         Join(); Ask("buykit");
