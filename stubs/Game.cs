@@ -48,6 +48,7 @@ public class Item : NetworkBehaviour {
     public RigidbodySync RigidbodySync => GetComponent<RigidbodySync>();
     public Vector3 InventoryMeshRot => _inventoryMeshRot;
     public Mesh InventoryMesh => _mesh;
+    internal Vector3 HeldPos => _heldPos;
     /// <summary>Whether players bump into the item (the layer UpdateLayer chose).</summary>
     public bool PlayerCollision { get; private set; } = true;
     internal static Item Define(GameObject go, byte id, int cost, Mesh mesh) {
@@ -80,7 +81,7 @@ public class Item : NetworkBehaviour {
     [MethodImpl(MethodImplOptions.NoInlining)] public string GetName() => name.Replace("(Clone)", "");
     /// <summary>The local call sends the pickup to the server; the replay puts the item in a free slot (or the hands) unless it is there already, and in hand.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)] public void PickUp(Player player, bool calledFromLocal, bool sendToServer) {
-        if (sendToServer) { if (InstanceFinder.IsServerStarted) PickUp(player, false, false); else player.Forward(pickUp: this); return; }
+        if (sendToServer) { if (InstanceFinder.IsServerStarted) PickUp(player, false, false); return; }
         if (calledFromLocal) return;
         SetSyncedHolder(player, true);
         if (syncedHolder != player) return;
@@ -195,7 +196,7 @@ public sealed class Player : NetworkBehaviour {
         Item held = Holding.HeldItem; if (held == null) return;
         Inventory.RemoveItem(held); Hands.DropItem(false, held); Holding.DropItem(false, held); held.Drop(); held.SetSyncedHolder(null, true); held.ReconcileLocalHolderWithSyncedHolder();
     }
-    internal void Forward(bool drop = false, Item pickUp = null) {
+    internal void Forward(bool drop = false) {
         if (this != LocalPlayer || InstanceFinder.IsServerStarted || !InstanceFinder.IsClientStarted) return;
         InstanceFinder.NetworkManager.ClientManager.Broadcast(new PlayerInput { position = transform.position, look = CamObject.rotation, slot = Inventory._syncedCurSlot.Value, drop = drop });
     }
@@ -243,7 +244,7 @@ public sealed class PlayerHolding : MonoBehaviour {
     }
     void Update() {
         if (Player == Player.LocalPlayer && !Player.BlockInputs && Keyboard.current.eKey.wasPressedThisFrame) PickUpInput();
-        if (HeldItem != null) { Transform cam = Player.CamObject; HeldItem.transform.SetPositionAndRotation(cam.position + cam.rotation * new Vector3(.3f, -.3f, .6f), cam.rotation); }
+        if (HeldItem != null) { Transform cam = Player.CamObject; HeldItem.transform.SetPositionAndRotation(cam.position + cam.rotation * HeldItem.HeldPos, cam.rotation); }
     }
 }
 /// <summary>Turns the camera toward the point the player looks at; the game calls its input methods every frame.</summary>
