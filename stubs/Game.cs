@@ -4,6 +4,7 @@
 // the game's parameter names and are NoInlining so the patches take effect.
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Runtime.CompilerServices;
@@ -142,7 +143,7 @@ public sealed class AudioSequenceStep {
 public sealed class AudioSequence { public AudioSequenceStep[] Steps { get; internal set; } public float Volume { get; internal set; } = 1; }
 public enum AudioDistance { MEDIUM, LONG }
 public static class AudioManager {
-    public static void PlayRandomClipAt(string clipName, int min, int max, Vector3 position, bool local, AudioDistance distance, float volume) => Engine.Played.Add("sound " + clipName + " (" + min + "-" + max + ") at " + position + " " + distance);
+    public static void PlayRandomClipAt(string clipName, int min, int max, Vector3 position, bool local, AudioDistance distance, float volume) => Engine.Record("sound " + clipName + " (" + min + "-" + max + ") at " + position + " " + distance);
 }
 
 public enum BossType { None, Albatross }
@@ -153,8 +154,8 @@ public class Creature : Item {
     public int Hp => hp;
     internal void Define(int hitPoints, BossType boss) { hp = hitPoints; BossType = boss; }
     /// <summary>Lowers the hit points by damage; the creature dies at 0.</summary>
-    public void ServerChangeHp(int damage) { if (IsDead) return; hp = Math.Max(0, hp - damage); if (IsDead) Engine.Played.Add(name + " died"); }
-    public void ObserverHit(Player player, Vector3 point, Vector3 dir, int damage) => Engine.Played.Add(name + " hit by " + player.SteamName + " for " + damage);
+    public void ServerChangeHp(int damage) { if (IsDead) return; hp = Math.Max(0, hp - damage); if (IsDead) Engine.Record(name + " died"); }
+    public void ObserverHit(Player player, Vector3 point, Vector3 dir, int damage) => Engine.Record(name + " hit by " + player.SteamName + " for " + damage);
 }
 public sealed class Bird : Creature { }
 public sealed class Fish : Creature { }
@@ -293,7 +294,7 @@ public sealed class Server : NetworkBehaviour {
     void OnDestroy() { if (Instance == this) Instance = null; }
     public void HitPlayer(Player target, int damage, Vector3 direction, Vector3 point, int hitType, Player attacker) {
         target.Health = Math.Max(0, target.Health - damage); target.Dying.IsDead = target.Health == 0;
-        Engine.Played.Add(target.SteamName + " hit for " + damage + (attacker == null ? "" : " by " + attacker.SteamName + "'s turret"));
+        Engine.Record(target.SteamName + " hit for " + damage + (attacker == null ? "" : " by " + attacker.SteamName + "'s turret"));
     }
 }
 public sealed class InventorySlot : MonoBehaviour {
@@ -408,8 +409,8 @@ public static class Island {
         SaveManager.folder = folder; MoneyManager.Money = money;
         GenericWriter<PlayerJoin>.SetWrite((w, v) => w.WriteString(JsonSerializer.Serialize(v, new JsonSerializerOptions { IncludeFields = true })));
         GenericReader<PlayerJoin>.SetRead(r => JsonSerializer.Deserialize<PlayerJoin>(r.ReadStringAllocated(), new JsonSerializerOptions { IncludeFields = true }));
-        GenericWriter<PlayerInput>.SetWrite((w, v) => w.WriteString(string.Join(",", v.position.x, v.position.y, v.position.z, v.look.x, v.look.y, v.look.z, v.look.w, v.slot, v.drop)));
-        GenericReader<PlayerInput>.SetRead(r => { var f = r.ReadStringAllocated().Split(','); float F(int i) => float.Parse(f[i]); return new PlayerInput { position = new Vector3(F(0), F(1), F(2)), look = new Quaternion(F(3), F(4), F(5), F(6)), slot = int.Parse(f[7]), drop = bool.Parse(f[8]) }; });
+        GenericWriter<PlayerInput>.SetWrite((w, v) => w.WriteString(string.Join(",", new object[] { v.position.x, v.position.y, v.position.z, v.look.x, v.look.y, v.look.z, v.look.w, v.slot, v.drop }.Select(f => Convert.ToString(f, CultureInfo.InvariantCulture)))));
+        GenericReader<PlayerInput>.SetRead(r => { var f = r.ReadStringAllocated().Split(','); float F(int i) => float.Parse(f[i], CultureInfo.InvariantCulture); return new PlayerInput { position = new Vector3(F(0), F(1), F(2)), look = new Quaternion(F(3), F(4), F(5), F(6)), slot = int.Parse(f[7]), drop = bool.Parse(f[8]) }; });
         var network = new GameObject("NetworkManager").AddComponent<NetworkManager>();
         if (joinPort == null) { Port = network.StartHost(hostPort); network.ServerManager.RegisterBroadcast<PlayerJoin>(Joined); network.ServerManager.RegisterBroadcast<PlayerInput>(Input); }
         else network.ClientManager.StartConnection((ushort)joinPort);

@@ -33,7 +33,8 @@ public static class Engine {
         foreach (var child in go.transform.children.ToArray()) Wake(child.gameObject);
     }
     internal static void Wake(Component c) { if (building > 0 || c.awoken || !c.gameObject.activeInHierarchy) return; c.awoken = true; Send(c, "Awake"); }
-    static int Order(MonoBehaviour b) => b.GetType().GetCustomAttribute<DefaultExecutionOrder>()?.order ?? 0;
+    static readonly Dictionary<Type, int> orders = new();
+    static int Order(MonoBehaviour b) { Type type = b.GetType(); if (!orders.TryGetValue(type, out int order)) orders[type] = order = type.GetCustomAttribute<DefaultExecutionOrder>()?.order ?? 0; return order; }
     static List<MonoBehaviour> Behaviours() => objects.Where(o => o.activeInHierarchy).SelectMany(o => o.components.OfType<MonoBehaviour>()).OrderBy(Order).ToList();
     internal static void Start(MonoBehaviour owner, IEnumerator routine) { if (Advance(routine, out float wait)) routines.Add((owner, routine, Time.time + wait)); }
     static bool Advance(IEnumerator routine, out float wait) { wait = 0; if (!routine.MoveNext()) return false; if (routine.Current is WaitForSeconds w) wait = w.seconds; return true; }
