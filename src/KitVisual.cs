@@ -78,6 +78,11 @@ public sealed class KitVisual : MonoBehaviour {
         for (Transform current = child; current != null; current = current.parent) { current.gameObject.SetActive(true); if (current == root) break; }
     }
     /// <summary>
+    /// True when child and each ancestor up to and including root are active themselves, whatever
+    /// lies above root.
+    /// </summary>
+    static bool ActiveUnder(Transform child, Transform root) { for (Transform current = child; current != null; current = current.parent) { if (!current.gameObject.activeSelf) return false; if (current == root) break; } return true; }
+    /// <summary>
     /// Only mesh-based renderers count as weapon geometry; particle, line and trail renderers are
     /// excluded.
     /// </summary>
@@ -231,7 +236,7 @@ public sealed class KitVisual : MonoBehaviour {
         // The preview takes the parent's layer so that the camera which renders the parent also
         // renders it.
         preview.transform.localScale = mountedGun.transform.localScale * .82f; SetLayerRecursively(preview, parent.gameObject.layer); preview.SetActive(true);
-        foreach (Renderer renderer in preview.GetComponentsInChildren<Renderer>(true)) if (IsWeaponRenderer(renderer)) { ActivatePath(renderer.transform, preview.transform); renderer.enabled = true; renderer.lightmapIndex = -1; renderer.realtimeLightmapIndex = -1; }
+        foreach (Renderer renderer in preview.GetComponentsInChildren<Renderer>(true)) if (IsWeaponRenderer(renderer) && ActiveUnder(renderer.transform, preview.transform)) { ActivatePath(renderer.transform, preview.transform); renderer.enabled = true; renderer.lightmapIndex = -1; renderer.realtimeLightmapIndex = -1; }
         return preview;
     }
     /// <summary>
@@ -275,10 +280,10 @@ public sealed class KitVisual : MonoBehaviour {
         PlaySequence(data.ammo == 0 && reloadLastSequence != null ? reloadLastSequence : reloadSequence, gun.reload / Mathf.Max(0.05f, duration));
     }
     /// <summary>
-    /// Merges every enabled mesh into one mesh in this object's local space. Every MeshFilter must
+    /// Merges every visible mesh into one mesh in this object's local space. Every MeshFilter must
     /// have a Renderer, or the filter throws.
     /// </summary>
-    public Mesh InventoryMesh() { MeshFilter[] filters = GetComponentsInChildren<MeshFilter>(true).Where(f => f.GetComponent<Renderer>().enabled).ToArray(); Mesh mesh = new Mesh { name = "PELSAZA inventory mesh" }; mesh.CombineMeshes(filters.Select(f => new CombineInstance { mesh = f.sharedMesh, transform = transform.worldToLocalMatrix * f.transform.localToWorldMatrix }).ToArray()); return mesh; }
+    public Mesh InventoryMesh() { MeshFilter[] filters = GetComponentsInChildren<MeshFilter>(true).Where(f => f.GetComponent<Renderer>().enabled && ActiveUnder(f.transform, transform)).ToArray(); Mesh mesh = new Mesh { name = "PELSAZA inventory mesh" }; mesh.CombineMeshes(filters.Select(f => new CombineInstance { mesh = f.sharedMesh, transform = transform.worldToLocalMatrix * f.transform.localToWorldMatrix }).ToArray()); return mesh; }
     /// <summary>
     /// Recovers references after a clone or reload; pivot and socket are looked up by the names
     /// Build gives them.

@@ -27,7 +27,11 @@ public static class InstanceFinder {
 }
 }
 namespace FishNet.Broadcast { public interface IBroadcast { } }
-namespace FishNet.Transporting { public enum Channel { Reliable, Unreliable } }
+namespace FishNet.Transporting {
+public enum Channel { Reliable, Unreliable }
+public enum RemoteConnectionState { Stopped, Started }
+public readonly struct RemoteConnectionStateArgs { public readonly RemoteConnectionState ConnectionState; public RemoteConnectionStateArgs(RemoteConnectionState state) => ConnectionState = state; }
+}
 
 namespace FishNet.Serializing {
 public sealed class Writer {
@@ -66,6 +70,7 @@ public sealed class NetworkConnection {
                 var r = new Reader(body); string type = r.ReadStringAllocated(); received(this, type, Convert.FromBase64String(r.ReadStringAllocated()));
             }
         } catch (Exception e) when (e is IOException or ObjectDisposedException or EndOfStreamException or InvalidOperationException) { }
+        received(this, "", null); // The connection has ended.
     }) { IsBackground = true }.Start();
     internal void Close() => socket?.Close();
 }
@@ -85,7 +90,7 @@ public sealed class NetworkManager : MonoBehaviour {
     public ushort StartHost(ushort port) { ushort bound = ServerManager.StartConnection(port); ClientManager.Local(ServerManager); return bound; }
     void Awake() { Instance = this; ServerManager.manager = this; }
     void Update() { ServerManager.Pump(); ClientManager.Pump(); }
-    void OnDestroy() { ServerManager.Stop(); ClientManager.Stop(); if (Instance == this) Instance = null; }
+    void OnDestroy() { ServerManager.Stop(); ClientManager.StopConnection(); if (Instance == this) Instance = null; }
 }
 static class Codec {
     internal static byte[] Encode<T>(T message) { var w = new Serializing.Writer(); Serializing.GenericWriter<T>.Write(w, message); return w.GetBuffer(); }
@@ -96,25 +101,28 @@ static class Codec {
 namespace FishNet.Managing.Server {
 public sealed class ServerManager {
     internal NetworkManager manager;
-    TcpListener listener; int nextClientId = 1;
+    TcpListener listener;
+    readonly HashSet<int> ids = new();
     internal NetworkConnection local;
     readonly List<NetworkConnection> clients = new();
     readonly Dictionary<string, List<Delegate>> handlers = new();
     readonly Dictionary<string, Action<NetworkConnection, byte[]>> decoders = new();
     internal readonly ConcurrentQueue<(NetworkConnection from, string type, byte[] payload)> inbox = new();
     public bool Started { get; private set; }
+    /// <summary>A remote client has connected or left; the lowest free id is given to the next one, as transports do.</summary>
+    public event Action<NetworkConnection, RemoteConnectionStateArgs> OnRemoteConnectionState;
     /// <summary>Connections of clients that are connected, the host's own local client among them.</summary>
     public IReadOnlyList<NetworkConnection> Clients { get { lock (clients) return clients.ToArray(); } }
     public ushort StartConnection(ushort port) {
         listener = new TcpListener(IPAddress.Loopback, port); listener.Start(); Started = true;
         new Thread(() => {
-            try { while (true) { var socket = listener.AcceptTcpClient(); socket.NoDelay = true; var c = new NetworkConnection(Interlocked.Increment(ref nextClientId), false, socket); inbox.Enqueue((c, null, null)); c.Listen((from, type, payload) => inbox.Enqueue((from, type, payload))); } }
+            try { while (true) { var socket = listener.AcceptTcpClient(); socket.NoDelay = true; int id = 1; lock (clients) { while (!ids.Add(id)) id++; } var c = new NetworkConnection(id, false, socket); inbox.Enqueue((c, null, null)); c.Listen((from, type, payload) => inbox.Enqueue((from, type, payload))); } }
             catch (Exception e) when (e is SocketException or ObjectDisposedException or InvalidOperationException) { }
         }) { IsBackground = true }.Start();
         return (ushort)((IPEndPoint)listener.LocalEndpoint).Port;
     }
     internal NetworkConnection AddLocal() { local = new NetworkConnection(0, true, null); lock (clients) clients.Add(local); return local; }
-    internal void Stop() { Started = false; listener?.Stop(); lock (clients) { foreach (var c in clients) c.Close(); clients.Clear(); } }
+    internal void Stop() { Started = false; listener?.Stop(); lock (clients) { foreach (var c in clients) c.Close(); clients.Clear(); ids.Clear(); } }
     public void RegisterBroadcast<T>(Action<NetworkConnection, T, Channel> handler, bool requireAuthentication = true) where T : struct, IBroadcast {
         string type = typeof(T).FullName;
         decoders[type] = (from, payload) => { T message = Managing.Codec.Decode<T>(payload); foreach (var h in handlers[type].ToArray()) ((Action<NetworkConnection, T, Channel>)h)(from, message, Channel.Reliable); };
@@ -131,7 +139,8 @@ public sealed class ServerManager {
     internal void Deliver(NetworkConnection from, string type, byte[] payload) => inbox.Enqueue((from, type, payload));
     internal void Pump() {
         while (inbox.TryDequeue(out var m)) {
-            if (m.type == null) { lock (clients) clients.Add(m.from); }
+            if (m.type == null) { lock (clients) clients.Add(m.from); OnRemoteConnectionState?.Invoke(m.from, new RemoteConnectionStateArgs(RemoteConnectionState.Started)); }
+            else if (m.type == "") { lock (clients) { clients.Remove(m.from); ids.Remove(m.from.ClientId); } m.from.Close(); OnRemoteConnectionState?.Invoke(m.from, new RemoteConnectionStateArgs(RemoteConnectionState.Stopped)); }
             else if (Started && decoders.TryGetValue(m.type, out var decode)) try { decode(m.from, m.payload); } catch (Exception e) { Console.Error.WriteLine("Broadcast " + m.type + " failed: " + e); }
         }
     }
@@ -162,7 +171,7 @@ public sealed class ClientManager {
         var socket = new TcpClient { NoDelay = true }; socket.Connect(IPAddress.Loopback, port);
         server = new NetworkConnection(0, false, socket); server.Listen((_, type, payload) => inbox.Enqueue((type, payload))); Started = true;
     }
-    internal void Stop() { Started = false; if (localServer == null) server?.Close(); }
+    public void StopConnection() { Started = false; if (localServer == null) server?.Close(); }
     public void RegisterBroadcast<T>(Action<T, Channel> handler) where T : struct, IBroadcast {
         string type = typeof(T).FullName;
         decoders[type] = payload => { T message = Managing.Codec.Decode<T>(payload); foreach (var h in handlers[type].ToArray()) ((Action<T, Channel>)h)(message, Channel.Reliable); };

@@ -59,6 +59,8 @@ public class VisualTests : World {
         Assert.Contains("Mounted visual Pistol: skin=0, sight=0, barrel=0, active renderers=", Out.ToString());
         var visual = Kit().GetComponent<KitVisual>();
         Assert.NotNull(visual.socket.Find("MountedGun/WeaponRig"));
+        // The gun's one shown model takes the place of the hidden empty-socket cube; the unused holder's model stays out.
+        Assert.Equal(Kit().InventoryMesh.vertices.Length, visual.InventoryMesh().vertices.Length);
         Quaternion idle = visual.head.localRotation; Run("wait 1"); Assert.True(Quaternion.Angle(idle, visual.head.localRotation) > 1);
         Island.SpawnCreature("seagull", new Vector3(10, 1.4f, 4)); Run("wait .5");
         var lines = Kit().GetComponentsInChildren<LineRenderer>(true);
@@ -78,7 +80,7 @@ public class VisualTests : World {
         Assert.Equal((4, 4), (icon.texture.width, icon.texture.height));
         Assert.Null(slot.transform.Find("Preview/PELSAZAInventoryGunPreview"));
         Run("press F2", "click +", "click Pistol", "press F2", "wait .1");
-        Assert.NotNull(slot.transform.Find("Preview/PELSAZAInventoryGunPreview"));
+        Assert.False(slot.transform.Find("Preview/PELSAZAInventoryGunPreview/WeaponRig/InHand").gameObject.activeSelf);
         Run("slot 0", "drop"); Me.Inventory.AddItem(0, Island.Spawn(GameInfo.Get(3), Vector3.zero)); Run("wait .1");
         Assert.Null(slot.transform.Find("PELSAZA turret icon background"));
         Assert.Null(slot.transform.Find("Preview/PELSAZAInventoryGunPreview"));

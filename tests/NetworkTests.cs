@@ -10,15 +10,15 @@ using Xunit;
 
 /// <summary>A second player: a joined example process, or a client reaching the host over loopback TCP as one does.</summary>
 public class NetworkTests : World {
-    readonly ClientManager guest = new();
+    ClientManager guest = new();
     readonly List<Reply> replies = new();
     int sequence;
-    void Join() {
-        Start();
+    void Join(ulong steamId = 5) {
+        if (Host == null) Start(); int players = UnityEngine.Object.FindObjectsByType<Player>().Length;
         guest.RegisterBroadcast<ReplyMessage>((m, _) => replies.Add(Codec.FromJson<Reply>(m.json)));
         guest.StartConnection(Island.Port);
-        guest.Broadcast(new PlayerJoin { steamId = 5, name = "Guest" });
-        Pump(() => UnityEngine.Object.FindObjectsByType<Player>().Length == 2);
+        guest.Broadcast(new PlayerJoin { steamId = steamId, name = "Guest" });
+        Pump(() => UnityEngine.Object.FindObjectsByType<Player>().Length == players + 1);
     }
     void Pump(Func<bool> done) { for (int i = 0; i < 400 && !done(); i++) { Thread.Sleep(5); Host.Step(Host.Frame); guest.Pump(); } Assert.True(done()); }
     void Send(Command c) => guest.Broadcast(new RequestMessage { json = Codec.ToJson(c) });
@@ -48,6 +48,14 @@ public class NetworkTests : World {
         Assert.Equal("first", Turret().customName);
         Rename("stale", 15); Marker(true, 16);
         Assert.Equal("first", Turret().customName);
+    }
+    [Fact] public void AClientGivenTheIdOfOneThatLeftIsServedFromItsFirstRequest() {
+        Join(); Ask("buykit"); Ask("rename", 1);
+        int id = FishNet.InstanceFinder.ServerManager.Clients[^1].ClientId;
+        guest.StopConnection(); Pump(() => FishNet.InstanceFinder.ServerManager.Clients.Count == 1);
+        guest = new(); sequence = 0; Join(6);
+        Assert.Equal(id, FishNet.InstanceFinder.ServerManager.Clients[^1].ClientId);
+        Assert.Equal("Turret kit purchased for $5,000 and added to your inventory.", Ask("buykit").message);
     }
     [Fact] public void TheHostTakesOwnershipOfAClientsDroppedTurret() {
         Join(); Ask("buykit");
