@@ -70,7 +70,7 @@ public sealed class KitVisual : MonoBehaviour {
     }
 
     static T Private<T>(object target, string name) where T : class {
-        FieldInfo field = target == null ? null : HarmonyLib.AccessTools.Field(target.GetType(), name); return field == null ? null : field.GetValue(target) as T;
+        FieldInfo field = target == null ? null : AccessTools.Field(target.GetType(), name); return field == null ? null : field.GetValue(target) as T;
     }
     static void ActivatePath(Transform child, Transform root) {
         // Activates each ancestor up to and including root. If root is not an ancestor, activation
@@ -187,7 +187,7 @@ public sealed class KitVisual : MonoBehaviour {
         mountedAnimation = rig.GetComponentInChildren<Animation>(true);
         fireSequence = Private<AudioSequence>(gun.prefab, "_fireAudioSeq"); fireLastSequence = Private<AudioSequence>(gun.prefab, "_fireLastAudioSeq"); reloadSequence = Private<AudioSequence>(gun.prefab, "_reloadAudioSeq"); reloadLastSequence = Private<AudioSequence>(gun.prefab, "_reloadLastAudioSeq");
         // These fields are read unchecked; if a field is missing, GetValue throws.
-        hasLastFire = (bool)HarmonyLib.AccessTools.Field(typeof(Weapon), "_hasLastFireAnim").GetValue(gun.prefab); hasLastReload = (bool)HarmonyLib.AccessTools.Field(typeof(Weapon), "_hasLastReloadAnim").GetValue(gun.prefab);
+        hasLastFire = (bool)AccessTools.Field(typeof(Weapon), "_hasLastFireAnim").GetValue(gun.prefab); hasLastReload = (bool)AccessTools.Field(typeof(Weapon), "_hasLastReloadAnim").GetValue(gun.prefab);
 
         // Scale the weapon to a fixed size while keeping the relative offsets
         // between its models, barrels and scopes.
