@@ -35,7 +35,7 @@ public sealed class KitVisual : MonoBehaviour {
         // Materials are static and made once; URP Lit is tried first, then Standard.
         if (metal == null) { Shader shader = Shader.Find("Universal Render Pipeline/Lit") ?? Shader.Find("Standard"); metal = new Material(shader) { color = new Color(.13f, .18f, .21f) }; orange = new Material(shader) { color = new Color(.98f, .46f, .08f) }; glow = new Material(Shader.Find("Sprites/Default")) { color = Color.cyan }; lockGlow = new Material(Shader.Find("Sprites/Default")) { color = Color.red }; }
         GlbModel.Create(transform);
-        head = new GameObject("PELSAZAHead").transform; head.SetParent(transform,false); head.localPosition = new Vector3(0,.99f,0);
+        head = new GameObject("PELSAZAHead").transform; head.SetParent(transform,false); head.localPosition = new Vector3(0,GlbModel.TopHeight,0);
         aimPivot = new GameObject("PELSAZAGunAimPivot").transform; aimPivot.SetParent(head,false); aimPivot.localPosition = new Vector3(0, 0.12f, 0);
         socket = new GameObject("WeaponSocket").transform; socket.SetParent(aimPivot,false); socket.localPosition = new Vector3(0,0,0);
         Part("SocketEmpty",socket,PrimitiveType.Cube,Vector3.zero,new Vector3(.25f,.08f,.28f),metal);
