@@ -238,7 +238,7 @@ namespace PELSAZA {
             var material = new Material(Shader.Find("Universal Render Pipeline/Lit") ?? Shader.Find("Standard")) { name = "Imported Turret Base Material", color = Color.white };
             var images = (JArray)gltf["images"];
             if (images != null && images.Count > 0) {
-                int view = (int)((JObject)images[0])["bufferView"];
+                int view = (int)images[0]["bufferView"];
                 var bufferView = (JObject)gltf["bufferViews"][view];
                 int offset = Value(bufferView, "byteOffset"), length = Value(bufferView, "byteLength");
                 byte[] encoded = new byte[length];
