@@ -236,7 +236,7 @@ public sealed class KitVisual : MonoBehaviour {
         // The preview takes the parent's layer so that the camera which renders the parent also
         // renders it.
         preview.transform.localScale = mountedGun.transform.localScale * .82f; SetLayerRecursively(preview, parent.gameObject.layer); preview.SetActive(true);
-        foreach (Renderer renderer in preview.GetComponentsInChildren<Renderer>(true)) if (IsWeaponRenderer(renderer) && ActiveUnder(renderer.transform, preview.transform)) { ActivatePath(renderer.transform, preview.transform); renderer.enabled = true; renderer.lightmapIndex = -1; renderer.realtimeLightmapIndex = -1; }
+        foreach (Renderer renderer in preview.GetComponentsInChildren<Renderer>(true)) if (IsWeaponRenderer(renderer) && ActiveUnder(renderer.transform, preview.transform)) { renderer.enabled = true; renderer.lightmapIndex = -1; renderer.realtimeLightmapIndex = -1; }
         return preview;
     }
     /// <summary>
